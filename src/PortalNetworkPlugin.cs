@@ -10,7 +10,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Splatform;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using VellaTra;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Each test starts a fresh world through the host loop; the plugin is loaded once per process,
+/// with the progression stand-in beside it. Output is captured per test; a changed .cfg is put
+/// back at the end.
+/// </summary>
+public abstract class WorldTest : IDisposable
+{
+    protected static readonly string Folder = Path.Combine(Path.GetTempPath(), "portal-network-tests-" + Environment.ProcessId);
+    protected static readonly string ConfigFile = Path.Combine(Folder, "BepInEx", "config", PortalNetworkPlugin.Guid + ".cfg");
+    protected static readonly string LoadLog;
+    private readonly StringWriter _log = new();
+    private readonly TextWriter _console = System.Console.Out;
+    private string? _originalConfig;
+
+    static WorldTest()
+    {
+        StringWriter load = new();
+        TextWriter console = System.Console.Out;
+        System.Console.SetOut(load);
+        GameHost.Start(Options(), typeof(PortalNetworkPlugin));
+        System.Console.SetOut(console);
+        LoadLog = load.ToString();
+    }
+
+    private static HostOptions Options() => new()
+        { World = Path.Combine(AppContext.BaseDirectory, "world.txt"), Folder = Folder, Progression = true };
+
+    protected WorldTest()
+    {
+        System.Console.SetOut(_log);
+    }
+
+    /// <summary>
+    /// A host world by default; the portal network is usable once the player has been in it 5 s.
+    /// </summary>
+    protected void Start(int serverPort = 0, string? connect = null, bool settle = true)
+    {
+        HostOptions options = Options();
+        options.ServerPort = serverPort;
+        options.Connect = connect;
+        GameHost.Start(options);
+        if (settle) Wait(6f);
+    }
+
+    protected static void Wait(float seconds) => GameHost.Advance(seconds);
+
+    protected string Log => _log.ToString();
+
+    protected string Run(params string[] commands)
+    {
+        int start = _log.GetStringBuilder().Length;
+        foreach (string command in commands) GameHost.Run(command);
+        return _log.ToString().Substring(start);
+    }
+
+    protected static Player Player => Player.m_localPlayer;
+
+    protected static Vector3 PortalPosition(string name) =>
+        ZDOMan.instance.GetPortalList().First(zdo => zdo.GetString(ZDOVars.s_tag) == name).GetPosition();
+
+    /// <summary>
+    /// Clicks the pin of the named portal on the large map.
+    /// </summary>
+    protected void ClickPin(string name)
+    {
+        Minimap.PinData pin = Minimap.instance.Pins.First(p => p.m_name == name);
+        Vector2 screen = Minimap.instance.WorldToScreenPoint(pin.m_pos);
+        GameHost.Click(screen.x, screen.y);
+    }
+
+    /// <summary>
+    /// Edits the .cfg as a user would; the server reloads it within a second.
+    /// </summary>
+    protected void SetSetting(string key, string value)
+    {
+        _originalConfig ??= File.ReadAllText(ConfigFile);
+        string text = Regex.Replace(File.ReadAllText(ConfigFile), "^" + key + " = .*$", key + " = " + value, RegexOptions.Multiline);
+        File.WriteAllText(ConfigFile, text);
+    }
+
+    public void Dispose()
+    {
+        WorldAdvancementProgression.Patch_TeleportWorld_Teleport.Allowed = true;
+        if (_originalConfig != null)
+        {
+            GameHost.Start(Options());
+            File.WriteAllText(ConfigFile, _originalConfig);
+            Wait(1.5f);
+        }
+        System.Console.SetOut(_console);
+    }
+}
