@@ -88,6 +88,7 @@ public static class GameHost
         GameObject game = Inactive("_GameMain");
         game.AddComponent<Game>().m_playerPrefab = prefabs["Player"];
         game.SetActive(true);
+        Advance(0f);
     }
 
     private static GameObject Inactive(string name, params Type[] components)

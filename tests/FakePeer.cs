@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using UnityEngine;
+
+/// <summary>
+/// The other end of a loopback connection, speaking the stand-in's wire protocol from the test:
+/// a client of the server under test, or the server that the client under test connects to.
+/// Routed messages and peer RPCs that arrive go to the handlers set in On and OnDirect.
+/// </summary>
+public sealed class FakePeer : IDisposable
+{
+    public const long Uid = 4242L;
+    private readonly TcpListener? _listener;
+    private readonly Dictionary<int, Action<long, ZPackage>> _routed = new();
+    private ZRpc? _rpc;
+    private long _nextMessage;
+
+    private FakePeer(TcpListener? listener)
+    {
+        _listener = listener;
+    }
+
+    public long RemoteUid { get; private set; }
+
+    public static FakePeer Connect(int port)
+    {
+        FakePeer peer = new(null);
+        peer.Attach(new TcpClient("127.0.0.1", port));
+        return peer;
+    }
+
+    public static FakePeer Listen(int port)
+    {
+        TcpListener listener = new(IPAddress.Loopback, port);
+        listener.Start();
+        return new FakePeer(listener);
+    }
+
+    public void Accept() => Attach(_listener!.AcceptTcpClient());
+
+    private void Attach(TcpClient client)
+    {
+        _rpc = new ZRpc(client);
+        _rpc.Register<long>("PeerInfo", (_, uid) => RemoteUid = uid);
+        _rpc.Register<ZPackage>("RoutedRPC", (_, package) =>
+        {
+            package.ReadLong();
+            long sender = package.ReadLong();
+            package.ReadLong();
+            package.ReadZDOID();
+            int method = package.ReadInt();
+            if (_routed.TryGetValue(method, out Action<long, ZPackage>? handler)) handler(sender, package.ReadPackage().ReadPackage());
+        });
+        _rpc.Invoke("PeerInfo", Uid);
+    }
+
+    public void On(string method, Action<long, ZPackage> handler) => _routed[method.GetStableHashCode()] = handler;
+
+    public void OnDirect(string method, Action<ZPackage> handler) => _rpc!.Register<ZPackage>(method, (_, package) => handler(package));
+
+    public void SendDirect(string method, ZPackage package) => _rpc!.Invoke(method, package);
+
+    /// <summary>
+    /// A routed package as the stand-in lays it out: message id, sender, target, target ZDOID and
+    /// method hash, then the parameters.
+    /// </summary>
+    public void SendRouted(string method, ZPackage parameters, long? sender = null, long? target = null)
+    {
+        ZPackage arguments = new();
+        arguments.Write(parameters);
+        ZPackage routed = new();
+        routed.Write(++_nextMessage);
+        routed.Write(sender ?? Uid);
+        routed.Write(target ?? RemoteUid);
+        routed.Write(ZDOID.None);
+        routed.Write(method.GetStableHashCode());
+        routed.Write(arguments);
+        _rpc!.Invoke("RoutedRPC", routed);
+    }
+
+    /// <summary>
+    /// Runs host frames and handles what arrives, for the time given.
+    /// </summary>
+    public void Exchange(float seconds)
+    {
+        float until = Time.realtimeSinceStartup + seconds;
+        do
+        {
+            GameHost.Advance(0f);
+            System.Threading.Thread.Sleep(1);
+            _rpc?.Poll();
+        } while (Time.realtimeSinceStartup < until);
+    }
+
+    public static ZPackage Package(params object[] values)
+    {
+        ZPackage package = new();
+        foreach (object value in values)
+        {
+            switch (value)
+            {
+                case int number: package.Write(number); break;
+                case long number: package.Write(number); break;
+                case bool flag: package.Write(flag); break;
+                case float number: package.Write(number); break;
+                case string text: package.Write(text); break;
+                case ZDOID id: package.Write(id); break;
+                case Vector3 vector: package.Write(vector); break;
+                case Quaternion rotation: package.Write(rotation); break;
+            }
+        }
+        return package;
+    }
+
+    public void Dispose()
+    {
+        _rpc?.Dispose();
+        _listener?.Stop();
+    }
+}
