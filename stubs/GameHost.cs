@@ -301,9 +301,13 @@ public static class GameHost
         } while (Time.realtimeSinceStartup < until);
     }
 
+    /// <summary>
+    /// Runs the queued steps, one a frame, and one frame more so that what they started shows.
+    /// </summary>
     private static void RunPointerSteps()
     {
         while (PointerSteps.Count > 0) Advance(0f);
+        Advance(0f);
     }
 
     /// <summary>
