@@ -81,8 +81,6 @@ public sealed class PanelTests : WorldTest
         Wait(0.1f);
         Assert.Contains("ShowCoordinates = false", File.ReadAllText(ConfigFile));
         Assert.Equal("<noparse>Forest</noparse>", Rows()[0]);
-        GameHost.Click(coordinates.x, coordinates.y);
-        Wait(0.1f);
     }
 
     [Fact]

@@ -10,8 +10,8 @@ using Xunit;
 
 /// <summary>
 /// Each test starts a fresh world through the host loop; the plugin is loaded once per process,
-/// with the progression stand-in beside it. Output is captured per test; a changed .cfg is put
-/// back at the end.
+/// with the progression stand-in beside it. Output is captured per test; a .cfg changed by the test
+/// or by the plugin is put back at the end.
 /// </summary>
 public abstract class WorldTest : IDisposable
 {
@@ -20,7 +20,7 @@ public abstract class WorldTest : IDisposable
     protected static readonly string LoadLog;
     private readonly StringWriter _log = new();
     private readonly TextWriter _console = System.Console.Out;
-    private string? _originalConfig;
+    private readonly string _originalConfig = File.ReadAllText(ConfigFile);
 
     static WorldTest()
     {
@@ -43,11 +43,12 @@ public abstract class WorldTest : IDisposable
     /// <summary>
     /// A host world by default; the portal network is usable once the player has been in it 5 s.
     /// </summary>
-    protected void Start(int serverPort = 0, string? connect = null, bool settle = true)
+    protected void Start(int serverPort = 0, string? connect = null, bool settle = true, string language = "English")
     {
         HostOptions options = Options();
         options.ServerPort = serverPort;
         options.Connect = connect;
+        options.Language = language;
         GameHost.Start(options);
         if (settle) Wait(6f);
     }
@@ -83,7 +84,6 @@ public abstract class WorldTest : IDisposable
     /// </summary>
     protected void SetSetting(string key, string value)
     {
-        _originalConfig ??= File.ReadAllText(ConfigFile);
         string text = Regex.Replace(File.ReadAllText(ConfigFile), "^" + key + " = .*$", key + " = " + value, RegexOptions.Multiline);
         File.WriteAllText(ConfigFile, text);
     }
@@ -91,7 +91,7 @@ public abstract class WorldTest : IDisposable
     public void Dispose()
     {
         WorldAdvancementProgression.Patch_TeleportWorld_Teleport.Allowed = true;
-        if (_originalConfig != null)
+        if (File.ReadAllText(ConfigFile) != _originalConfig)
         {
             GameHost.Start(Options());
             File.WriteAllText(ConfigFile, _originalConfig);
