@@ -12,7 +12,7 @@ public sealed class VanillaAndWorldTests : WorldTest
         Wait(1.5f);
         Assert.Contains("Portal effect 1:1 changed to False", Log);
         Run("rename Harbor Meadows", "enter Meadows", "wait 4");
-        Assert.Equal(new Vector2(0f, -401f), new Vector2(Player.transform.position.x, Player.transform.position.z));
+        Assert.True((new Vector2(0f, -401f) - new Vector2(Player.transform.position.x, Player.transform.position.z)).magnitude < 0.01f);
         Assert.Equal(Minimap.MapMode.Small, Minimap.instance.m_mode);
     }
 
