@@ -11,22 +11,24 @@ using UnityEngine;
 /// </summary>
 public sealed class FakePeer : IDisposable
 {
-    public const long Uid = 4242L;
     private readonly TcpListener? _listener;
     private readonly Dictionary<int, Action<long, ZPackage>> _routed = new();
     private ZRpc? _rpc;
     private long _nextMessage;
 
-    private FakePeer(TcpListener? listener)
+    private FakePeer(TcpListener? listener, long uid)
     {
         _listener = listener;
+        Uid = uid;
     }
+
+    public long Uid { get; }
 
     public long RemoteUid { get; private set; }
 
-    public static FakePeer Connect(int port)
+    public static FakePeer Connect(int port, long uid = 4242L)
     {
-        FakePeer peer = new(null);
+        FakePeer peer = new(null, uid);
         peer.Attach(new TcpClient("127.0.0.1", port));
         return peer;
     }
@@ -35,7 +37,7 @@ public sealed class FakePeer : IDisposable
     {
         TcpListener listener = new(IPAddress.Loopback, port);
         listener.Start();
-        return new FakePeer(listener);
+        return new FakePeer(listener, 4242L);
     }
 
     public void Accept() => Attach(_listener!.AcceptTcpClient());
