@@ -13,6 +13,19 @@ public sealed class NetworkTests : WorldTest
     private static ZDOID PortalId(string name) =>
         ZDOMan.instance.GetPortalList().First(zdo => zdo.GetString(ZDOVars.s_tag) == name).m_uid;
 
+    private static bool Listening(int port)
+    {
+        try
+        {
+            using System.Net.Sockets.TcpClient probe = new("127.0.0.1", port);
+            return true;
+        }
+        catch (System.Net.Sockets.SocketException)
+        {
+            return false;
+        }
+    }
+
     /// <summary>
     /// The example as a dedicated server in its own process, and this process its client, both in
     /// real time.
@@ -27,10 +40,12 @@ public sealed class NetworkTests : WorldTest
         ProcessStartInfo start = new("dotnet", $"Example.dll --server 47320 --dir {serverFolder} --world world.txt")
             { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardInput = true, RedirectStandardOutput = true };
         using Process server = Process.Start(start)!;
+        server.OutputDataReceived += (_, _) => { };
+        server.BeginOutputReadLine();
         GameHost.RealTime = true;
         try
         {
-            System.Threading.Thread.Sleep(3000);
+            for (int attempt = 0; attempt < 300 && !Listening(47320); attempt++) System.Threading.Thread.Sleep(100);
             Start(connect: "127.0.0.1:47320");
             Assert.Contains("Server confirmed portal network enabled", Log);
             Assert.Equal("Wood x40, Resin x14, Stone x6", Recipe());
