@@ -93,8 +93,6 @@ namespace UnityEngine
             component.Destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Clone(original, null, (position, rotation));
 
@@ -160,10 +158,6 @@ namespace UnityEngine
         internal bool Persistent;
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -189,7 +183,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
 
         public bool activeInHierarchy =>
@@ -276,7 +269,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform? parent => Parent;
-        public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
 
         public void SetParent(Transform? newParent, bool worldPositionStays = true)
@@ -324,8 +316,6 @@ namespace UnityEngine
             get => Parent == null ? localRotation : Parent.rotation * localRotation;
             set => localRotation = Parent == null ? value : Quaternion.Inverse(Parent.rotation) * value;
         }
-
-        public Vector3 forward => rotation * Vector3.forward;
 
         public virtual Vector3 lossyScale => Parent == null ? localScale : Vector3.Scale(Parent.lossyScale, localScale);
 
@@ -563,7 +553,6 @@ namespace UnityEngine
     {
         public static float realtimeSinceStartup { get; set; }
         public static float deltaTime { get; set; }
-        public static float time => realtimeSinceStartup;
     }
 
     public static class Screen
@@ -586,9 +575,7 @@ namespace UnityEngine
         RightControl = 305,
         LeftControl = 306,
         RightAlt = 307,
-        LeftAlt = 308,
-        Mouse0 = 323,
-        Mouse1 = 324
+        LeftAlt = 308
     }
 
     /// <summary>
@@ -603,7 +590,6 @@ namespace UnityEngine
         public static Vector2 mouseScrollDelta { get; set; }
         public static bool GetKeyDown(KeyCode key) => KeysDown.Contains(key);
         public static bool GetKey(KeyCode key) => KeysHeld.Contains(key) || KeysDown.Contains(key);
-        public static bool GetMouseButtonDown(int button) => KeysDown.Contains(KeyCode.Mouse0 + button);
 
         public static void EndFrame()
         {
@@ -699,7 +685,6 @@ namespace UnityEngine
         public int width { get; }
         public int height { get; }
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
 
         public void Apply()
         {
@@ -708,10 +693,7 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; } = null!;
-        public Rect rect { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new();
     }
 
     public sealed class Material : Object

@@ -352,7 +352,6 @@ public static class GameHost
         {
             Vector2 point = new(x, y);
             Input.mousePosition = point;
-            Input.KeysDown.Add(KeyCode.Mouse0);
             IPointerClickHandler? handler = HandlerAt<IPointerClickHandler>(point);
             if (handler != null) handler.OnPointerClick(new PointerEventData { position = point });
             else if (Minimap.instance.m_mode == Minimap.MapMode.Large) Minimap.instance.OnMapLeftClick();

@@ -106,7 +106,6 @@ public sealed class ZPackage
     public byte[] GetArray() => _stream.ToArray();
     public int GetPos() => (int)_stream.Position;
     public void SetPos(int position) => _stream.Position = position;
-    public int Size() => (int)_stream.Length;
 
     internal void WriteParameter(object value)
     {

@@ -168,8 +168,6 @@ namespace UnityEngine.UI
         }
 
         public ScrollEvent onValueChanged = new();
-        public float value;
-        public float size = 1f;
     }
 
     /// <summary>
