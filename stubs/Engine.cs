@@ -371,7 +371,10 @@ namespace UnityEngine
             }
         }
 
-        private Canvas? RootCanvas
+        /// <summary>
+        /// The canvas on this object when no object above it has one.
+        /// </summary>
+        internal Canvas? RootCanvas
         {
             get
             {
@@ -801,8 +804,6 @@ namespace UnityEngine
 
             return AxisAngle(y, 0f, 1f, 0f) * AxisAngle(x, 1f, 0f, 0f) * AxisAngle(z, 0f, 0f, 1f);
         }
-
-        public float yaw => (float)(Math.Atan2(2f * (w * y + x * z), 1f - 2f * (y * y + x * x)) * Mathf.Rad2Deg);
 
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
 

@@ -317,9 +317,8 @@ public static class GameHost
     private static IEnumerable<Graphic> HitsAt(Vector2 point)
     {
         IEnumerable<Canvas> canvases = GameObject.All
-            .Where(go => go.activeInHierarchy && go.GetComponent<Canvas>() != null &&
-                         go.transform.parent?.gameObject.GetComponentInParent<Canvas>() == null)
-            .Select(go => go.GetComponent<Canvas>()).OrderByDescending(canvas => canvas.sortingOrder);
+            .Where(go => go.activeInHierarchy).Select(go => (go.transform as RectTransform)?.RootCanvas)
+            .OfType<Canvas>().OrderByDescending(canvas => canvas.sortingOrder);
         foreach (Canvas canvas in canvases)
         foreach (Graphic graphic in canvas.GetComponentsInChildren<Graphic>().AsEnumerable().Reverse())
         {
@@ -413,14 +412,15 @@ public static class GameHost
     private static ZDO? PortalNamed(string name) =>
         ZDOMan.instance.GetPortalList().FirstOrDefault(zdo => zdo.GetString(ZDOVars.s_tag) == name);
 
-    private static ZDO? Named(string name) =>
-        ZDOMan.instance.GetPortalList().Concat(Pieces()).FirstOrDefault(zdo => zdo.GetString(ZDOVars.s_tag) == name);
-
-    private static IEnumerable<ZDO> Pieces()
+    /// <summary>
+    /// The build piece, portals included, with that name.
+    /// </summary>
+    private static ZDO? Named(string name)
     {
         List<ZDO> all = new();
         ZDOMan.instance.FindSectorObjects(new Vector2i(0, 0), new SimulationDistance(100000, 0, false), all);
-        return all.Where(zdo => ZNetScene.instance.GetPrefab(zdo.GetPrefab())?.GetComponent<Piece>() != null);
+        return all.FirstOrDefault(zdo => zdo.GetString(ZDOVars.s_tag) == name &&
+                                         ZNetScene.instance.GetPrefab(zdo.GetPrefab())?.GetComponent<Piece>() != null);
     }
 
     /// <summary>

@@ -457,18 +457,21 @@ public sealed class ZoneSystem : MonoBehaviour
             Vector2i zone = new(center.x + x, center.y + y);
             if (!_loaded.Add(zone)) continue;
             loaded++;
-            Heightmap terrain = m_zonePrefab.GetComponentInChildren<Heightmap>(true);
-            HeightmapBuilder.instance.IsTerrainReady(GetZonePos(zone), terrain.m_width, terrain.m_scale,
-                terrain.IsDistantLod, WorldGenerator.instance);
+            TerrainReady(zone);
         }
         return loaded > 0;
     }
 
-    internal bool IsZoneLoaded(Vector2i zone)
+    internal bool IsZoneLoaded(Vector2i zone) => _loaded.Contains(zone) && TerrainReady(zone);
+
+    /// <summary>
+    /// True once the zone's heightmap is built; otherwise queues it.
+    /// </summary>
+    private bool TerrainReady(Vector2i zone)
     {
         Heightmap terrain = m_zonePrefab.GetComponentInChildren<Heightmap>(true);
-        return _loaded.Contains(zone) && HeightmapBuilder.instance.IsTerrainReady(GetZonePos(zone), terrain.m_width,
-            terrain.m_scale, terrain.IsDistantLod, WorldGenerator.instance);
+        return HeightmapBuilder.instance.IsTerrainReady(GetZonePos(zone), terrain.m_width, terrain.m_scale,
+            terrain.IsDistantLod, WorldGenerator.instance);
     }
 
     public bool IsActiveAreaLoaded() => ZNetScene.instance.IsAreaReady(ZNet.instance.GetReferencePosition());

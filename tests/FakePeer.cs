@@ -99,20 +99,7 @@ public sealed class FakePeer : IDisposable
     public static ZPackage Package(params object[] values)
     {
         ZPackage package = new();
-        foreach (object value in values)
-        {
-            switch (value)
-            {
-                case int number: package.Write(number); break;
-                case long number: package.Write(number); break;
-                case bool flag: package.Write(flag); break;
-                case float number: package.Write(number); break;
-                case string text: package.Write(text); break;
-                case ZDOID id: package.Write(id); break;
-                case Vector3 vector: package.Write(vector); break;
-                case Quaternion rotation: package.Write(rotation); break;
-            }
-        }
+        foreach (object value in values) package.WriteParameter(value);
         return package;
     }
 
