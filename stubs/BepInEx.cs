@@ -40,17 +40,11 @@ namespace BepInEx
 
         public BepInDependency(string guid, DependencyFlags flags = DependencyFlags.HardDependency)
         {
-            DependencyGUID = guid;
-            Flags = flags;
         }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata = null!;
         public BaseUnityPlugin Instance = null!;
     }
 
@@ -61,25 +55,18 @@ namespace BepInEx
 
     /// <summary>
     /// Takes its metadata from the BepInPlugin attribute, as BepInEx does in the constructor, so
-    /// Config, Logger and Info are there when Awake runs.
+    /// Config and Logger are there when Awake runs, and its PluginInfos entry has this instance.
     /// </summary>
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo? info))
-            {
-                info = new() { Metadata = metadata };
-                Chainloader.PluginInfos[metadata.GUID] = info;
-            }
-            info.Instance = this;
-            Info = info;
+            Chainloader.PluginInfos[metadata.GUID].Instance = this;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
@@ -93,20 +80,17 @@ namespace BepInEx.Bootstrap
         private static GameObject? _manager;
 
         /// <summary>
-        /// Loads plugin types as BepInEx does: soft and hard dependencies first, each on the
-        /// manager object, with its PluginInfos entry in place before Awake.
+        /// Loads plugin types in the order given, as BepInEx does once it has sorted them by
+        /// dependency: each on the manager object, with its PluginInfos entry in place before
+        /// Awake.
         /// </summary>
         public static void Load(IEnumerable<Type> pluginTypes)
         {
             _manager ??= new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(_manager);
-            List<Type> types = pluginTypes.ToList();
-            foreach (Type type in types.OrderBy(type => types.Any(other =>
-                         type.GetCustomAttributes<BepInDependency>().Any(d => d.DependencyGUID == other.GetCustomAttribute<BepInPlugin>().GUID)) ? 1 : 0))
+            foreach (Type type in pluginTypes)
             {
-                BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-                if (PluginInfos.ContainsKey(metadata.GUID)) continue;
-                PluginInfos[metadata.GUID] = new() { Metadata = metadata };
+                PluginInfos[type.GetCustomAttribute<BepInPlugin>().GUID] = new();
                 _manager.AddComponent(type);
             }
         }
@@ -117,10 +101,8 @@ namespace BepInEx.Logging
 {
     public enum LogLevel
     {
-        Fatal,
         Error,
         Warning,
-        Message,
         Info,
         Debug
     }
@@ -279,7 +261,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -310,7 +291,7 @@ namespace BepInEx.Configuration
 
         internal void OnEntryChanged()
         {
-            if (SaveOnConfigSet && !_reloading) Save();
+            if (!_reloading) Save();
         }
 
         private void ReadFile()
@@ -373,7 +354,6 @@ namespace BepInEx.Configuration
                 float number => number.ToString("R", CultureInfo.InvariantCulture),
                 Vector2 v => "{\"x\":" + ToText(v.x) + ",\"y\":" + ToText(v.y) + "}",
                 Vector3 v => "{\"x\":" + ToText(v.x) + ",\"y\":" + ToText(v.y) + ",\"z\":" + ToText(v.z) + "}",
-                IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
                 _ => value.ToString() ?? ""
             };
         }
@@ -385,8 +365,6 @@ namespace BepInEx.Configuration
             {
                 if (type == typeof(bool)) value = bool.Parse(text);
                 else if (type == typeof(float)) value = float.Parse(text, CultureInfo.InvariantCulture);
-                else if (type == typeof(int)) value = int.Parse(text, CultureInfo.InvariantCulture);
-                else if (type == typeof(string)) value = text;
                 else if (type == typeof(KeyboardShortcut)) value = KeyboardShortcut.Deserialize(text);
                 else if (type == typeof(Vector2) || type == typeof(Vector3))
                 {
@@ -395,7 +373,6 @@ namespace BepInEx.Configuration
                         .ToArray();
                     value = type == typeof(Vector2) ? new Vector2(parts[0], parts[1]) : new Vector3(parts[0], parts[1], parts[2]);
                 }
-                else if (type.IsEnum) value = Enum.Parse(type, text, true);
                 return value != null;
             }
             catch (Exception e) when (e is FormatException or IndexOutOfRangeException or ArgumentException or OverflowException)
@@ -406,36 +383,25 @@ namespace BepInEx.Configuration
     }
 
     /// <summary>
-    /// A main key and the modifiers held with it; written as "P" or "P + LeftControl".
+    /// A key, written by its name, such as "P".
     /// </summary>
-    public readonly struct KeyboardShortcut : IEquatable<KeyboardShortcut>
+    public readonly struct KeyboardShortcut
     {
-        private readonly KeyCode[] _modifiers;
-
-        public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
+        public KeyboardShortcut(KeyCode mainKey)
         {
             MainKey = mainKey;
-            _modifiers = modifiers;
         }
 
         public KeyCode MainKey { get; }
-        public IEnumerable<KeyCode> Modifiers => _modifiers ?? Array.Empty<KeyCode>();
 
         /// <summary>
-        /// True in the frame the main key goes down while every modifier is held.
+        /// True in the frame the key goes down.
         /// </summary>
-        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
+        public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey);
 
-        public static KeyboardShortcut Deserialize(string text)
-        {
-            KeyCode[] keys = text.Split(new[] { '+' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(part => (KeyCode)Enum.Parse(typeof(KeyCode), part.Trim(), true)).ToArray();
-            return keys.Length == 0 ? new KeyboardShortcut(KeyCode.None) : new KeyboardShortcut(keys[0], keys.Skip(1).ToArray());
-        }
+        public static KeyboardShortcut Deserialize(string text) =>
+            new((KeyCode)Enum.Parse(typeof(KeyCode), text.Trim(), true));
 
-        public override string ToString() => string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
-        public bool Equals(KeyboardShortcut other) => ToString() == other.ToString();
-        public override bool Equals(object? obj) => obj is KeyboardShortcut other && Equals(other);
-        public override int GetHashCode() => ToString().GetHashCode();
+        public override string ToString() => MainKey.ToString();
     }
 }

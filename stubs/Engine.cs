@@ -13,7 +13,6 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        None = 0,
         HideAndDontSave = 61
     }
 
@@ -41,10 +40,8 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object? a, Object? b) => !(a == b);
-        public static implicit operator bool(Object? value) => value != null;
         public override bool Equals(object? other) => ReferenceEquals(this, other) || (other == null && Destroyed);
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name;
 
         internal Object ShallowCopy() => (Object)MemberwiseClone();
 
@@ -66,14 +63,9 @@ namespace UnityEngine
                     go.transform.SetParent(null, false);
                     DestroyTree(go);
                     break;
-                case Transform:
-                    break;
                 case Component component:
                     component.gameObject.Components.Remove(component);
                     DestroyComponent(component);
-                    break;
-                default:
-                    target.Destroyed = true;
                     break;
             }
         }
@@ -213,7 +205,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault()!;
-        public Component? GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
 
         public T GetComponentInParent<T>()
         {
@@ -418,7 +409,6 @@ namespace UnityEngine
                 Canvas? canvas = RootCanvas;
                 return canvas != null ? new Vector3(Screen.width * pivot.x, Screen.height * pivot.y, 0f) : base.position;
             }
-            set => base.position = value;
         }
 
         public override Vector3 lossyScale
@@ -588,11 +578,9 @@ namespace UnityEngine
     public static class Input
     {
         public static readonly HashSet<KeyCode> KeysDown = new();
-        public static readonly HashSet<KeyCode> KeysHeld = new();
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
         public static bool GetKeyDown(KeyCode key) => KeysDown.Contains(key);
-        public static bool GetKey(KeyCode key) => KeysHeld.Contains(key) || KeysDown.Contains(key);
 
         public static void EndFrame()
         {
@@ -609,13 +597,11 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => transform.position;
             set => transform.position = value;
         }
 
         public Quaternion rotation
         {
-            get => transform.rotation;
             set => transform.rotation = value;
         }
     }
@@ -630,25 +616,21 @@ namespace UnityEngine
 
     public enum RenderMode
     {
-        ScreenSpaceOverlay,
-        ScreenSpaceCamera,
-        WorldSpace
+        ScreenSpaceOverlay
     }
 
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode;
         public int sortingOrder;
-        private float _scaleFactor = 1f;
 
         public float scaleFactor
         {
             get
             {
                 UI.CanvasScaler? scaler = gameObject.GetComponent<UI.CanvasScaler>();
-                return scaler != null ? scaler.scaleFactor : _scaleFactor;
+                return scaler != null ? scaler.scaleFactor : 1f;
             }
-            set => _scaleFactor = value;
         }
     }
 
@@ -664,9 +646,7 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point,
-        Bilinear,
-        Trilinear
+        Bilinear
     }
 
     public enum TextureFormat
@@ -674,20 +654,18 @@ namespace UnityEngine
         RGBA32 = 4
     }
 
+    /// <summary>
+    /// Nothing is drawn, so the pixels are not kept.
+    /// </summary>
     public sealed class Texture2D : Texture
     {
-        private readonly Color[] _pixels;
-
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
-            _pixels = new Color[width * height];
         }
 
-        public int width { get; }
-        public int height { get; }
-        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
+        public void SetPixel(int x, int y, Color color)
+        {
+        }
 
         public void Apply()
         {
@@ -724,12 +702,8 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
         public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
@@ -761,10 +735,7 @@ namespace UnityEngine
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
@@ -773,7 +744,7 @@ namespace UnityEngine
         public override string ToString() => "(" + Mathf.Format(x) + ", " + Mathf.Format(y) + ", " + Mathf.Format(z) + ")";
     }
 
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x;
         public float y;
@@ -818,17 +789,6 @@ namespace UnityEngine
             Quaternion result = q * new Quaternion(v.x, v.y, v.z, 0f) * Inverse(q);
             return new Vector3(result.x, result.y, result.z);
         }
-
-        public static bool operator ==(Quaternion a, Quaternion b) =>
-            Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w) > 0.999999f;
-
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-        public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
-        public override bool Equals(object? other) => other is Quaternion q && Equals(q);
-        public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-
-        public override string ToString() =>
-            "(" + Mathf.Format(x) + ", " + Mathf.Format(y) + ", " + Mathf.Format(z) + ", " + Mathf.Format(w) + ")";
     }
 
     public struct Color
@@ -848,7 +808,6 @@ namespace UnityEngine
 
         public static Color white => new(1f, 1f, 1f);
         public static Color clear => new(0f, 0f, 0f, 0f);
-        public override string ToString() => $"RGBA({Mathf.Format(r)}, {Mathf.Format(g)}, {Mathf.Format(b)}, {Mathf.Format(a)})";
     }
 
     public struct Rect
@@ -874,13 +833,11 @@ namespace UnityEngine
         public Vector2 size => new(width, height);
         public Vector2 center => new(x + width / 2f, y + height / 2f);
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public override string ToString() => $"(x:{Mathf.Format(x)}, y:{Mathf.Format(y)}, width:{Mathf.Format(width)}, height:{Mathf.Format(height)})";
     }
 
     public static class Mathf
     {
         public const float Deg2Rad = (float)(Math.PI / 180.0);
-        public const float Rad2Deg = (float)(180.0 / Math.PI);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Abs(float f) => Math.Abs(f);
         public static int Max(int a, int b) => Math.Max(a, b);

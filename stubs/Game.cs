@@ -14,7 +14,6 @@ public static class MessageHud
 {
     public enum MessageType
     {
-        TopLeft = 1,
         Center = 2
     }
 }
@@ -32,12 +31,11 @@ public static class ZInput
 }
 
 /// <summary>
-/// Status effects: each ticks down and ends.
+/// Status effects; none are kept here.
 /// </summary>
 public sealed class SEMan
 {
     private readonly Character m_character;
-    internal readonly Dictionary<string, float> Effects = new();
 
     public SEMan(Character character)
     {
@@ -47,21 +45,20 @@ public sealed class SEMan
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update(float dt)
     {
-        foreach (string effect in Effects.Keys.ToList())
-            if ((Effects[effect] -= dt) <= 0f) Effects.Remove(effect);
     }
 }
 
 public class Character : MonoBehaviour
 {
     protected float m_maxAirAltitude;
-    internal float SmokeExposure;
 
     /// <summary>
-    /// Smoke builds up near burning pieces and clears in open air; there are none here.
+    /// Smoke builds up near burning pieces; there are none here.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateSmoke(float dt) => SmokeExposure = Mathf.Max(0f, SmokeExposure - dt);
+    public void UpdateSmoke(float dt)
+    {
+    }
 
     /// <summary>
     /// A non-kinematic body falls at 10 m/s until it reaches the ground.
@@ -91,8 +88,6 @@ public sealed class Player : Character
     private Quaternion m_teleportFromRot;
     internal readonly List<ItemDrop> Inventory = new();
     internal bool NoPlacementCost;
-    internal float Stamina = 100f;
-    internal string Biome = "";
     internal SEMan m_seman = null!;
 
     private void Awake()
@@ -145,8 +140,13 @@ public sealed class Player : Character
         ZNet.instance.SetReferencePosition(transform.position);
     }
 
+    /// <summary>
+    /// Stats such as stamina regenerate; none are kept here.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateStats(float dt) => Stamina = Mathf.Min(100f, Stamina + 5f * dt);
+    public void UpdateStats(float dt)
+    {
+    }
 
     /// <summary>
     /// The game's own teleport: after 2 s the player moves to the target, and the teleport ends
@@ -163,11 +163,12 @@ public sealed class Player : Character
         if (ZNetScene.instance.IsAreaReady(m_teleportTargetPos)) m_teleporting = false;
     }
 
+    /// <summary>
+    /// The biome under the player; there is only one here.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateBiome()
     {
-        float distance = new Vector3(transform.position.x, 0f, transform.position.z).magnitude;
-        Biome = distance < 2000f ? "Meadows" : distance < 10000f ? "BlackForest" : "Ocean";
     }
 
     /// <summary>
@@ -377,28 +378,18 @@ public sealed class Minimap : MonoBehaviour
 {
     public enum MapMode
     {
-        None,
         Small,
         Large
     }
 
     public enum PinType
     {
-        Icon0,
-        Icon1,
-        Icon2,
-        Icon3,
-        Death,
-        Bed,
-        Icon4,
-        Shout,
-        None
+        Icon4
     }
 
     public sealed class PinData
     {
         public string m_name = "";
-        public PinType m_type;
         public Vector3 m_pos;
         public bool m_save;
         public bool m_checked;
@@ -420,7 +411,6 @@ public sealed class Minimap : MonoBehaviour
     public RectTransform m_pinRootLarge = null!;
     public RectTransform m_pinNameRootLarge = null!;
     internal readonly List<PinData> Pins = new();
-    internal readonly List<Vector3> Explored = new();
     private Vector3 _mapCenter;
 
     public float LargeZoom => m_largeZoom;
@@ -467,7 +457,7 @@ public sealed class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
-        PinData pin = new() { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked };
+        PinData pin = new() { m_pos = pos, m_name = name, m_save = save, m_checked = isChecked };
         Pins.Add(pin);
         return pin;
     }
@@ -514,13 +504,11 @@ public sealed class Minimap : MonoBehaviour
     }
 
     /// <summary>
-    /// Records each spot the player explores, 10 m apart.
+    /// Reveals the map around the player; there is no map texture here.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateExplore(float dt, Player player)
     {
-        Vector3 position = player.transform.position;
-        if (Explored.Count == 0 || Vector3.Distance(Explored[Explored.Count - 1], position) >= 10f) Explored.Add(position);
     }
 }
 
@@ -561,9 +549,7 @@ public sealed class TeleportWorld : MonoBehaviour
     private ZDO? FindTarget()
     {
         ZDO? own = GetComponent<ZNetView>().GetZDO();
-        string tag = own?.GetString(ZDOVars.s_tag) ?? "";
-        if (own == null || tag.Length == 0) return null;
-        return ZDOMan.instance.GetPortalList().FirstOrDefault(zdo => zdo != own && zdo.GetString(ZDOVars.s_tag) == tag);
+        return own == null ? null : ZDOMan.instance.GetZDO(own.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
     }
 
     /// <summary>

@@ -116,7 +116,6 @@ public sealed class ZPackage
             case long number: Write(number); break;
             case bool flag: Write(flag); break;
             case float number: Write(number); break;
-            case string text: Write(text); break;
             case Vector3 vector: Write(vector); break;
             case ZDOID id: Write(id); break;
             default: throw new ArgumentException("Unsupported RPC parameter " + value.GetType());
@@ -128,7 +127,6 @@ public sealed class ZPackage
         object value = typeof(T) == typeof(ZPackage) ? ReadPackage()
             : typeof(T) == typeof(long) ? ReadLong()
             : typeof(T) == typeof(Vector3) ? ReadVector3()
-            : typeof(T) == typeof(int) ? ReadInt()
             : throw new ArgumentException("Unsupported RPC parameter " + typeof(T));
         return (T)value;
     }
@@ -337,11 +335,11 @@ public sealed class ZNet : MonoBehaviour
 
 /// <summary>
 /// A routed package holds message id, sender, target, target ZDOID and method hash, then the
-/// parameters. Messages go to the server, which handles its own and forwards the others.
+/// parameters. Messages go between a client and the server; one addressed to this process is
+/// handled at once.
 /// </summary>
 public sealed class ZRoutedRpc
 {
-    public const long Everybody = 0L;
     public static ZRoutedRpc instance = null!;
     private readonly ZNet _net;
     private readonly Dictionary<int, Action<long, ZPackage>> _functions = new();
@@ -380,20 +378,7 @@ public sealed class ZRoutedRpc
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
-    {
-        int start = pkg.GetPos();
-        pkg.ReadLong();
-        pkg.ReadLong();
-        long target = pkg.ReadLong();
-        pkg.SetPos(start);
-        if (_net.IsServer() && target != ZNet.GetUID() && target != Everybody)
-        {
-            _net.GetPeer(target)?.m_rpc.Invoke("RoutedRPC", pkg);
-            return;
-        }
-        Handle(pkg);
-    }
+    public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg) => Handle(pkg);
 
     private void Handle(ZPackage pkg)
     {

@@ -65,10 +65,6 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple,
-            Sliced,
-            Tiled,
-            Filled
         }
 
         public Sprite? sprite;
@@ -88,10 +84,7 @@ namespace UnityEngine.UI
         public enum Mode
         {
             None = 0,
-            Horizontal = 1,
-            Vertical = 2,
-            Automatic = 3,
-            Explicit = 4
+            Automatic = 3
         }
 
         public Mode mode;
@@ -178,16 +171,13 @@ namespace UnityEngine.UI
     {
         public enum MovementType
         {
-            Unrestricted,
             Elastic,
             Clamped
         }
 
         public enum ScrollbarVisibility
         {
-            Permanent,
-            AutoHide,
-            AutoHideAndExpandViewport
+            AutoHide
         }
 
         public RectTransform content = null!;
@@ -225,16 +215,10 @@ namespace UnityEngine.UI
     {
         public enum ScaleMode
         {
-            ConstantPixelSize,
-            ScaleWithScreenSize,
-            ConstantPhysicalSize
         }
 
         public enum ScreenMatchMode
         {
-            MatchWidthOrHeight,
-            Expand,
-            Shrink
         }
 
         public ScaleMode uiScaleMode;
@@ -262,7 +246,6 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Left = 513,
         Center = 514,
         Right = 516
     }
@@ -276,8 +259,7 @@ namespace TMPro
     public enum TextOverflowModes
     {
         Overflow = 0,
-        Ellipsis = 1,
-        Truncate = 3
+        Ellipsis = 1
     }
 
     public class TMP_Text : MaskableGraphic

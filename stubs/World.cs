@@ -48,7 +48,6 @@ public struct Vector2i : IEquatable<Vector2i>
     public bool Equals(Vector2i other) => x == other.x && y == other.y;
     public override bool Equals(object? other) => other is Vector2i v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => "(" + x + ", " + y + ")";
 }
 
 public readonly struct SimulationDistance
@@ -65,14 +64,12 @@ public static class ZDOVars
 {
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_tagauthor = "tagauthor".GetStableHashCode();
-    public static readonly int s_creator = "creator".GetStableHashCode();
 }
 
 public static class ZDOExtraData
 {
     public enum ConnectionType
     {
-        None,
         Portal
     }
 }
@@ -110,7 +107,6 @@ public sealed class ZDO
     public void SetPosition(Vector3 position) => _position = position;
     public Quaternion GetRotation() => _rotation;
     public void SetRotation(Quaternion rotation) => _rotation = rotation;
-    public long GetOwner() => _owner;
     public void SetOwner(long owner) => _owner = owner;
     public bool IsOwner() => _owner == ZDOMan.GetSessionID();
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
@@ -129,9 +125,15 @@ public sealed class ZDO
     public long GetLong(string name, long defaultValue = 0L) => _longs.TryGetValue(name.GetStableHashCode(), out long value) ? value : defaultValue;
 
     /// <summary>
-    /// Portals here pair by tag, not by stored connections, so there is never one.
+    /// Portals here connect by the game's tag pairing: to another portal with the same non-empty
+    /// tag.
     /// </summary>
-    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => ZDOID.None;
+    public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type)
+    {
+        string tag = GetString(ZDOVars.s_tag);
+        if (tag.Length == 0) return ZDOID.None;
+        return ZDOMan.instance.GetPortalList().FirstOrDefault(zdo => zdo != this && zdo.GetString(ZDOVars.s_tag) == tag)?.m_uid ?? ZDOID.None;
+    }
 }
 
 public sealed class ZDOMan
