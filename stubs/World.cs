@@ -141,7 +141,7 @@ public sealed class ZDOMan
     public static ZDOMan instance = null!;
     private readonly Dictionary<ZDOID, ZDO> _objects = new();
     private readonly List<ZDO> _portals = new();
-    private bool _portalsDirty = true;
+    internal bool PortalsDirty = true;
     private uint _nextId;
 
     public ZDOMan()
@@ -157,7 +157,7 @@ public sealed class ZDOMan
         zdo.SetPosition(position);
         zdo.SetPrefab(prefab);
         _objects[id] = zdo;
-        _portalsDirty = true;
+        PortalsDirty = true;
         return zdo;
     }
 
@@ -173,18 +173,18 @@ public sealed class ZDOMan
     internal void DestroyZDO(ZDO zdo)
     {
         _objects.Remove(zdo.m_uid);
-        _portalsDirty = true;
+        PortalsDirty = true;
     }
 
-    public void SetDirtyPortals() => _portalsDirty = true;
+    public void SetDirtyPortals() => PortalsDirty = true;
 
     /// <summary>
     /// The ZDOs of prefabs that carry a TeleportWorld.
     /// </summary>
     public List<ZDO> GetPortalList()
     {
-        if (!_portalsDirty) return _portals;
-        _portalsDirty = false;
+        if (!PortalsDirty) return _portals;
+        PortalsDirty = false;
         _portals.Clear();
         _portals.AddRange(_objects.Values.Where(zdo =>
             ZNetScene.instance.GetPrefab(zdo.GetPrefab())?.GetComponent<TeleportWorld>() != null));

@@ -14,6 +14,9 @@ public sealed class CostTests : WorldTest
         Wait(1.5f);
     }
 
+    private static Piece Built(string name) => ZNetScene.instance.FindInstance(ZDOMan.instance.GetPortalList()
+        .First(zdo => zdo.GetString(ZDOVars.s_tag) == name).m_uid)!.GetComponent<Piece>();
+
     [Fact]
     public void PortalIsRefundedWhatWasPaidWhenBuilt()
     {
@@ -31,14 +34,23 @@ public sealed class CostTests : WorldTest
         Assert.Contains("dropped Wood x20", Run("destroy Meadows"));
     }
 
+    /// <summary>
+    /// A creator set again, as on a piece whose creator was cleared, records nothing new.
+    /// </summary>
     [Fact]
-    public void AmountsRoundUpWithAFloorOfOneAndMultiplierOneRestoresTheBase()
+    public void PaidCostIsRecordedOnceAndAsNothingUnderFreeBuild()
     {
         Start();
-        Multiplier("0.1");
-        Assert.Equal("Wood x2, Resin x1, Stone x1", Recipe("portal_wood"));
-        Multiplier("1");
-        Assert.Equal("Wood x20, Resin x7, Stone x3", Recipe("portal_wood"));
+        Multiplier("1.5");
+        Run("build portal_wood P1 100 100");
+        Multiplier("3");
+        Piece piece = Built("P1");
+        piece.GetComponent<ZNetView>().GetZDO()!.Set("creator", 0L);
+        piece.SetCreator(Player.GetPlayerID());
+        Assert.Contains("dropped Wood x30", Run("destroy P1"));
+        string output = Run("globalkey NoBuildCost", "build portal_wood P2 100 100", "destroy P2");
+        Assert.DoesNotContain("dropped", output);
+        Assert.Null(ZDOMan.instance.GetPortalList().FirstOrDefault(zdo => zdo.GetString(ZDOVars.s_tag) == "P2"));
     }
 
     [Fact]
@@ -52,9 +64,7 @@ public sealed class CostTests : WorldTest
         foreach (string stored in new[] { "not base64!", Convert.ToBase64String(excessive.GetArray()) })
         {
             Run("build portal_wood P1 100 100");
-            Piece piece = ZNetScene.instance.FindInstance(ZDOMan.instance.GetPortalList()
-                .First(zdo => zdo.GetString(ZDOVars.s_tag) == "P1").m_uid)!.GetComponent<Piece>();
-            piece.GetComponent<ZNetView>().GetZDO()!.Set("Portais.PaidResources.v1", stored);
+            Built("P1").GetComponent<ZNetView>().GetZDO()!.Set("Portais.PaidResources.v1", stored);
             string output = Run("destroy P1");
             Assert.Contains("Invalid stored portal materials; using base recipe", output);
             Assert.Contains("dropped Wood x20", output);

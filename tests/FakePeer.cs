@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using UnityEngine;
@@ -26,6 +27,8 @@ public sealed class FakePeer : IDisposable
 
     public long RemoteUid { get; private set; }
 
+    public int Port => ((IPEndPoint)_listener!.LocalEndpoint).Port;
+
     public static FakePeer Connect(int port, long uid = 4242L)
     {
         FakePeer peer = new(null, uid);
@@ -33,9 +36,12 @@ public sealed class FakePeer : IDisposable
         return peer;
     }
 
-    public static FakePeer Listen(int port)
+    /// <summary>
+    /// Listens on a free loopback port.
+    /// </summary>
+    public static FakePeer Listen()
     {
-        TcpListener listener = new(IPAddress.Loopback, port);
+        TcpListener listener = new(IPAddress.Loopback, 0);
         listener.Start();
         return new FakePeer(listener, 4242L);
     }
@@ -62,7 +68,7 @@ public sealed class FakePeer : IDisposable
 
     public void OnDirect(string method, Action<ZPackage> handler) => _rpc!.Register<ZPackage>(method, (_, package) => handler(package));
 
-    public void SendDirect(string method, ZPackage package) => _rpc!.Invoke(method, package);
+    public void SendDirect(string method, object parameter) => _rpc!.Invoke(method, parameter);
 
     /// <summary>
     /// A routed package as the stand-in lays it out: message id, sender, target, target ZDOID and
@@ -94,6 +100,20 @@ public sealed class FakePeer : IDisposable
             System.Threading.Thread.Sleep(1);
             _rpc?.Poll();
         } while (Time.realtimeSinceStartup < until);
+    }
+
+    /// <summary>
+    /// Runs host frames and handles what arrives until the condition holds, for up to 10 s of real
+    /// time.
+    /// </summary>
+    public void Until(Func<bool> done)
+    {
+        Stopwatch clock = Stopwatch.StartNew();
+        while (!done())
+        {
+            if (clock.Elapsed.TotalSeconds > 10) throw new TimeoutException("Nothing arrived in time");
+            Exchange(0f);
+        }
     }
 
     public static ZPackage Package(params object[] values)

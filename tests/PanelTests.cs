@@ -16,9 +16,9 @@ public sealed class PanelTests : WorldTest
     private static string[] Rows() => Panel.Find("Box/View/Content").Cast<Transform>().Where(row => row.name == "Portal")
         .Select(row => row.Find("name").GetComponent<TMP_Text>().text + row.Find("coords")?.GetComponent<TMP_Text>().text).ToArray();
 
-    private void Choose()
+    private void Choose(string world = "world")
     {
-        Start();
+        Start(world: world);
         Run("enter Meadows", "wait 3");
     }
 
@@ -36,18 +36,32 @@ public sealed class PanelTests : WorldTest
         Assert.Equal(new Vector2(arrival.x, arrival.z), new Vector2(Player.transform.position.x, Player.transform.position.z));
     }
 
+    /// <summary>
+    /// A world of its own: the plugin keeps a world's order in memory, and the other tests list
+    /// this world in name order.
+    /// </summary>
     [Fact]
     public void DraggingARowBelowAnotherSavesTheOrderAndKeepsOtherWorlds()
     {
         File.WriteAllText(OrderFile, "elsewhere|1|2\n");
-        Choose();
+        Choose("reordered");
         Vector2 forest = ((RectTransform)Panel.Find("Box/View/Content").GetChild(0)).ScreenRect().center;
         GameHost.Drag(forest.x, forest.y, forest.x, forest.y - 75f);
         Wait(0.2f);
-        Assert.Equal(new[] { "elsewhere|1|2", "world|0|-400", "world|450|350", "world|-300|150" }, File.ReadAllLines(OrderFile));
+        Assert.Equal(new[] { "elsewhere|1|2", "reordered|0|-400", "reordered|450|350", "reordered|-300|150" },
+            File.ReadAllLines(OrderFile));
         Assert.StartsWith("<noparse>Harbor", Rows()[0]);
         Assert.StartsWith("<noparse>Forest", Rows()[2]);
         File.Delete(OrderFile);
+    }
+
+    [Fact]
+    public void NameHoldingTheClosingTagShowsWithoutClosingTheMarkup()
+    {
+        Start();
+        Run("rename Forest A</noparse><b>B", "enter Meadows", "wait 3");
+        Assert.Equal("<noparse>A<b>B</noparse>(-300, 150)", Rows()[0]);
+        Assert.Contains(Minimap.instance.Pins, pin => pin.m_name == "A</noparse><b>B");
     }
 
     [Fact]
@@ -76,6 +90,7 @@ public sealed class PanelTests : WorldTest
         Rect slider = ((RectTransform)Panel.Find("Opacity")).ScreenRect();
         GameHost.Click(slider.x + slider.width * 0.6f, slider.center.y);
         Assert.Contains("PortalListOpacity = 0.65", File.ReadAllText(ConfigFile));
+        Assert.Equal(0.95f * 0.65f, Panel.GetComponent<Image>().color.a, 4);
         Vector2 coordinates = Center("Coordinates");
         GameHost.Click(coordinates.x, coordinates.y);
         Wait(0.1f);
@@ -83,22 +98,26 @@ public sealed class PanelTests : WorldTest
         Assert.Equal("<noparse>Forest</noparse>", Rows()[0]);
     }
 
+    /// <summary>
+    /// The title lies over Forest's pin, which a click there must not pick.
+    /// </summary>
     [Fact]
-    public void WheelOverTheListScrollsItAndElsewhereZoomsTheMap()
+    public void WheelOverTheListScrollsItAndElsewhereZoomsTheMapAndAClickOnTheListPicksNoPin()
     {
         Start();
         SetSetting("PortalListBoxSize", "{\"x\":330,\"y\":168}");
+        SetSetting("PortalListBox", "{\"x\":400,\"y\":365,\"z\":0}");
         Wait(1.5f);
         Run("enter Meadows", "wait 3");
+        Assert.True(((RectTransform)Panel.Find("Header")).ScreenRect().Contains(Minimap.instance.WorldToScreenPoint(PortalPosition("Forest"))));
+        ClickPin("Forest");
+        Wait(1f);
+        Assert.Equal(Minimap.MapMode.Large, Minimap.instance.m_mode);
         Vector2 list = Center("Box/View");
         GameHost.Scroll(list.x, list.y, -1f);
         Assert.True(((RectTransform)Panel.Find("Box/View/Content")).anchoredPosition.y > 0f);
         Assert.Equal(1f, Minimap.instance.LargeZoom);
         GameHost.Scroll(1000f, 500f, 1f);
         Assert.True(Minimap.instance.LargeZoom < 1f);
-        Vector2 title = Center("Header");
-        GameHost.Click(title.x, title.y);
-        Wait(1f);
-        Assert.Equal(Minimap.MapMode.Large, Minimap.instance.m_mode);
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using VellaTra;
@@ -10,12 +12,12 @@ using Xunit;
 
 /// <summary>
 /// Each test starts a fresh world through the host loop; the plugin is loaded once per process,
-/// with the progression stand-in beside it. Output is captured per test; a .cfg changed by the test
-/// or by the plugin is put back at the end.
+/// with the progression stand-in beside it, in a new folder that is removed when the process ends.
+/// Output is captured per test; a .cfg changed by the test or by the plugin is put back at the end.
 /// </summary>
 public abstract class WorldTest : IDisposable
 {
-    protected static readonly string Folder = Path.Combine(Path.GetTempPath(), "portal-network-tests-" + Environment.ProcessId);
+    protected static readonly string Folder = Path.Combine(Path.GetTempPath(), "portal-network-tests-" + Guid.NewGuid().ToString("N"));
     protected static readonly string ConfigFile = Path.Combine(Folder, "BepInEx", "config", PortalNetworkPlugin.Guid + ".cfg");
     protected static readonly string LoadLog;
     private readonly StringWriter _log = new();
@@ -30,10 +32,23 @@ public abstract class WorldTest : IDisposable
         GameHost.Start(Options(), typeof(PortalNetworkPlugin));
         System.Console.SetOut(console);
         LoadLog = load.ToString();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Folder, true); }
+            catch (IOException) { }
+        };
     }
 
-    private static HostOptions Options() => new()
-        { World = Path.Combine(AppContext.BaseDirectory, "world.txt"), Folder = Folder, Progression = true };
+    /// <summary>
+    /// The example's world, under the name given: the world's name keys the saved list order.
+    /// </summary>
+    private static HostOptions Options(string world = "world")
+    {
+        string file = Path.Combine(Folder, world + ".txt");
+        Directory.CreateDirectory(Folder);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "world.txt"), file, true);
+        return new() { World = file, Folder = Folder, Progression = true };
+    }
 
     protected WorldTest()
     {
@@ -43,9 +58,10 @@ public abstract class WorldTest : IDisposable
     /// <summary>
     /// A host world by default; the portal network is usable once the player has been in it 5 s.
     /// </summary>
-    protected void Start(int serverPort = 0, string? connect = null, bool settle = true, string language = "English")
+    protected void Start(int serverPort = 0, string? connect = null, bool settle = true, string language = "English",
+        string world = "world")
     {
-        HostOptions options = Options();
+        HostOptions options = Options(world);
         options.ServerPort = serverPort;
         options.Connect = connect;
         options.Language = language;
@@ -54,6 +70,17 @@ public abstract class WorldTest : IDisposable
     }
 
     protected static void Wait(float seconds) => GameHost.Advance(seconds);
+
+    protected static int FreePort()
+    {
+        TcpListener probe = new(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    protected static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
     protected string Log => _log.ToString();
 

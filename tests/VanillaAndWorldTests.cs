@@ -12,6 +12,7 @@ public sealed class VanillaAndWorldTests : WorldTest
         Wait(1.5f);
         Assert.Contains("Portal effect 1:1 changed to False", Log);
         Run("rename Harbor Meadows", "enter Meadows", "wait 4");
+        Assert.Contains("Portal effect 1:1 changed to True; target=True; connection=1:3", Log);
         Assert.True((new Vector2(0f, -401f) - new Vector2(Player.transform.position.x, Player.transform.position.z)).magnitude < 0.01f);
         Assert.Equal(Minimap.MapMode.Small, Minimap.instance.m_mode);
     }
@@ -29,7 +30,10 @@ public sealed class VanillaAndWorldTests : WorldTest
     public void RenamedPortalIsMarkedForSavingAndShowsOnTheNextMap()
     {
         Start();
+        ZDOMan.instance.GetPortalList();
+        Assert.False(ZDOMan.instance.PortalsDirty);
         Assert.Contains("Portal name marked for saving: 1:2", Run("rename Forest Woods"));
+        Assert.True(ZDOMan.instance.PortalsDirty);
         Run("enter Meadows", "wait 3");
         Assert.Contains(Minimap.instance.Pins, pin => pin.m_name == "Woods");
     }
