@@ -37,8 +37,8 @@ public sealed class PanelTests : WorldTest
     }
 
     /// <summary>
-    /// A world of its own: the plugin keeps a world's order in memory, and the other tests list
-    /// this world in name order.
+    /// A world of its own: the plugin keeps each world's order in memory, and the other tests
+    /// expect their world's list in name order.
     /// </summary>
     [Fact]
     public void DraggingARowBelowAnotherSavesTheOrderAndKeepsOtherWorlds()
