@@ -537,20 +537,15 @@ public sealed class TeleportWorld : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool HaveTarget() => FindTarget() != null;
+    public bool HaveTarget() => Connection() != ZDOID.None;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TargetFound()
-    {
-        ZDO? target = FindTarget();
-        return target != null && ZDOMan.instance.GetZDO(target.m_uid) != null;
-    }
+    public bool TargetFound() => FindTarget() != null;
 
-    private ZDO? FindTarget()
-    {
-        ZDO? own = GetComponent<ZNetView>().GetZDO();
-        return own == null ? null : ZDOMan.instance.GetZDO(own.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
-    }
+    private ZDOID Connection() =>
+        GetComponent<ZNetView>().GetZDO()?.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) ?? ZDOID.None;
+
+    private ZDO? FindTarget() => ZDOMan.instance.GetZDO(Connection());
 
     /// <summary>
     /// The game's own trip: to the paired portal, a metre in front of it.
