@@ -1630,8 +1630,8 @@ namespace VellaTra
                 float selectionAge = Time.realtimeSinceStartup - session.PhaseStart;
                 float timeout = EffectiveSelectionTimeout;
                 // A timeout of 0 means no limit. EndInteraction moves PhaseStart forward, so time
-                // spent dragging or resizing the list doesn't count.
-                if (timeout > 0f && selectionAge >= timeout)
+                // spent dragging or resizing the list doesn't count, nor runs out during a drag.
+                if (timeout > 0f && selectionAge >= timeout && _rebuildBlockers == 0)
                 {
                     BeginReturn("Time to choose ran out");
                     return;
@@ -1891,7 +1891,8 @@ namespace VellaTra
             _remoteSelectionTimeout = 60f;
             _stateRevision = 0;
             _networkClients.Clear();
-            _configWriteTime = File.GetLastWriteTimeUtc(Config.ConfigFilePath);
+            // No write time yet, so the first check also takes up edits made while no world ran.
+            _configWriteTime = default;
             _nextConfigCheck = 0f;
             _serverPortals.Clear();
             _serverTravels.Clear();
@@ -3108,7 +3109,8 @@ namespace VellaTra
             panel.GetWorldCorners(corners);
             Vector2 bottomLeft = CanvasRect.InverseTransformPoint(corners[0]);
             Vector2 topRight = CanvasRect.InverseTransformPoint(corners[2]);
-            float left = bottomLeft.x - canvas.xMin;
+            // A negative x would read back as the default placement.
+            float left = Mathf.Max(0f, bottomLeft.x - canvas.xMin);
             float bottom = bottomLeft.y - canvas.yMin;
             float top = canvas.yMax - topRight.y;
             bool lowerHalf = (bottomLeft.y + topRight.y) / 2f < canvas.center.y;

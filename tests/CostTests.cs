@@ -17,11 +17,14 @@ public sealed class CostTests : WorldTest
     private static Piece Built(string name) => ZNetScene.instance.FindInstance(ZDOMan.instance.GetPortalList()
         .First(zdo => zdo.GetString(ZDOVars.s_tag) == name).m_uid)!.GetComponent<Piece>();
 
+    /// <summary>
+    /// The first multiplier is written while no world runs, and the world takes it up.
+    /// </summary>
     [Fact]
     public void PortalIsRefundedWhatWasPaidWhenBuilt()
     {
+        SetSetting("PortalCostMultiplier", "1.5");
         Start();
-        Multiplier("1.5");
         Assert.Equal("Wood x30, Resin x11, Stone x5", Recipe("portal_wood"));
         Run("build portal_wood P1 100 100");
         Multiplier("3");

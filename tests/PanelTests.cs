@@ -64,13 +64,17 @@ public sealed class PanelTests : WorldTest
         Assert.Contains(Minimap.instance.Pins, pin => pin.m_name == "A</noparse><b>B");
     }
 
+    /// <summary>
+    /// The map opens 1 s after the entry, so the first drag runs past the 3 s limit; the last one
+    /// takes the panel over the left edge.
+    /// </summary>
     [Fact]
     public void DraggingTitleAndCornerSavesPlacementAndSizeWithoutUsingUpTheTime()
     {
         Start();
         SetSetting("SelectionTimeout", "3");
         Wait(1.5f);
-        Run("enter Meadows", "wait 2");
+        Run("enter Meadows", "wait 3.5");
         Vector2 title = Center("Header");
         GameHost.Drag(title.x, title.y, title.x + 100f, title.y - 700f);
         Assert.Contains("PortalListBox = {\"x\":116,\"y\":", File.ReadAllText(ConfigFile));
@@ -78,7 +82,11 @@ public sealed class PanelTests : WorldTest
         Vector2 corner = Center("Resize");
         GameHost.Drag(corner.x, corner.y, corner.x + 50f, corner.y + 50f);
         Assert.Contains("PortalListBoxSize = {\"x\":380,\"y\":264}", File.ReadAllText(ConfigFile));
-        Wait(1.5f);
+        title = Center("Header");
+        GameHost.Drag(title.x, title.y, title.x - 200f, title.y);
+        Assert.Contains("PortalListBox = {\"x\":0,\"y\":", File.ReadAllText(ConfigFile));
+        Assert.Equal(new Vector2(0f, title.y), new Vector2(Panel.ScreenRect().x, Center("Header").y));
+        Wait(0.2f);
         Assert.Equal(Minimap.MapMode.Large, Minimap.instance.m_mode);
         Assert.Contains("Time to choose ran out", Run("wait 1"));
     }
