@@ -808,7 +808,7 @@ namespace VellaTra
             Instance = this;
             _enabled = Config.Bind("General", "Enabled", true,
                 "Enables the portal network. In multiplayer only the server value controls the clients. Disabling restores vanilla behaviour and safely returns players in transit.");
-            _enabled.SettingChanged += (_, __) => OnEnabledSettingChanged();
+            _enabled.SettingChanged += (_, __) => OnNetworkSettingChanged();
             if (Chainloader.PluginInfos.TryGetValue("com.orianaventure.mod.WorldAdvancementProgression", out PluginInfo? progression))
             {
                 Type? guardType = progression.Instance.GetType().Assembly.GetTypes()
@@ -818,11 +818,11 @@ namespace VellaTra
             _costMultiplier = Config.Bind("Balance", "PortalCostMultiplier", 1f,
                 new ConfigDescription("Multiplier for the portal build recipe. Amounts are rounded up.",
                     new AcceptableValueRange<float>(0.1f, 10f)));
-            _costMultiplier.SettingChanged += (_, __) => OnEnabledSettingChanged();
+            _costMultiplier.SettingChanged += (_, __) => OnNetworkSettingChanged();
             _selectionTimeout = Config.Bind("General", "SelectionTimeout", 60f, new ConfigDescription(
                 "Seconds to pick a destination in the limbo before returning to the origin. 0 = no limit. In multiplayer the server value is used.",
                 new AcceptableValueRange<float>(0f, 600f)));
-            _selectionTimeout.SettingChanged += (_, __) => OnEnabledSettingChanged();
+            _selectionTimeout.SettingChanged += (_, __) => OnNetworkSettingChanged();
             _portalMapKey = Config.Bind("Map", "PortalMarkersKey", new KeyboardShortcut(KeyCode.P),
                 "Key to hide or show the portals on the regular map.");
             _showPortalsOnMap = Config.Bind("Map", "ShowPortals", true,
@@ -1778,7 +1778,7 @@ namespace VellaTra
         /// Handles server changes to Enabled, cost multiplier and timeout. The revision goes up,
         /// the change is applied locally, and the new state goes to every client that said hello.
         /// </summary>
-        private void OnEnabledSettingChanged()
+        private void OnNetworkSettingChanged()
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
             _stateRevision++;
