@@ -1086,9 +1086,8 @@ namespace VellaTra
             foreach (PortalRecord portal in _serverPortals.Values)
             {
                 if (portal.Id == _session.Origin || existing.Contains(portal.Id)) continue;
-                string name = portal.Name;
-                if (string.IsNullOrWhiteSpace(name)) name = Tr("Unnamed portal");
-                Minimap.PinData pin = Minimap.instance.AddPin(portal.Position, Minimap.PinType.Icon4, name, false, false);
+                Minimap.PinData pin = Minimap.instance.AddPin(portal.Position, Minimap.PinType.Icon4,
+                    DisplayPortalName(portal.Name), false, false);
                 _pins.Add(pin, portal.Id);
             }
             if (_session.Selected != ZDOID.None && !_serverPortals.ContainsKey(_session.Selected))
