@@ -1003,11 +1003,11 @@ namespace VellaTra
         /// </summary>
         private static Vector3 ParkingFor(Player player)
         {
-            ulong point = (ulong)player.GetPlayerID();
-            point ^= point >> 33;
-            point *= 0xff51afd7ed558ccdUL;
-            point ^= point >> 33;
-            return ParkingSlot(1024 + (int)(point % 3072UL));
+            ulong mixed = (ulong)player.GetPlayerID();
+            mixed ^= mixed >> 33;
+            mixed *= 0xff51afd7ed558ccdUL;
+            mixed ^= mixed >> 33;
+            return ParkingSlot(1024 + (int)(mixed % 3072UL));
         }
 
         /// <summary>
@@ -1526,8 +1526,8 @@ namespace VellaTra
                 _arrivalGroundWatchUntil = float.NegativeInfinity;
                 return;
             }
-            if (!ZoneSystem.instance.GetGroundHeight(_arrivalGroundWatchPoint, out float initialGround) ||
-                initialGround < _arrivalInitialGround + 0.25f ||
+            if (!ZoneSystem.instance.GetGroundHeight(_arrivalGroundWatchPoint, out float arrivalGround) ||
+                arrivalGround < _arrivalInitialGround + 0.25f ||
                 !ZoneSystem.instance.GetGroundHeight(current, out float currentGround) ||
                 current.y >= currentGround - 0.05f)
                 return;
@@ -1683,7 +1683,7 @@ namespace VellaTra
             // Preparing measures from PreparingStartedAt, because each verify round trip resets
             // PhaseStart; the 30 s limit therefore counts from the first entry into Preparing.
             // Returning measures from PhaseStart.
-            float age2 = Time.realtimeSinceStartup -
+            float arrivalWait = Time.realtimeSinceStartup -
                          (session.Phase == Phase.Preparing ? session.PreparingStartedAt : session.PhaseStart);
             // Ground that has loaded above the arrival point lifts the arrival to 5 cm over the
             // floor.
@@ -1694,7 +1694,7 @@ namespace VellaTra
             }
             // If the area loaded but no floor was found for 15 s, the arrival goes half a metre
             // above solid height and is treated as having a floor.
-            if (areaReady && !floorReady && age2 > 15f)
+            if (areaReady && !floorReady && arrivalWait > 15f)
             {
                 session.Arrival.y = ZoneSystem.instance.GetSolidHeight(session.Arrival) + 0.5f;
                 Move(session, session.Arrival, session.ArrivalRotation);
@@ -1704,8 +1704,8 @@ namespace VellaTra
             if (Time.realtimeSinceStartup >= session.NextWaitLog)
             {
                 session.NextWaitLog = Time.realtimeSinceStartup + 5f;
-                if (age2 >= 4f)
-                    Logger.LogDebug($"Waiting for arrival ({session.Phase}, {age2:F0} s): area={areaReady}; floor=" +
+                if (arrivalWait >= 4f)
+                    Logger.LogDebug($"Waiting for arrival ({session.Phase}, {arrivalWait:F0} s): area={areaReady}; floor=" +
                                     (floorReady ? (session.Arrival.y - floor).ToString("F2") + " m" : "no") +
                                     $"; portal={portalReady}; reference=" +
                                     ZNet.instance.GetReferencePosition() + "; arrival=" + session.Arrival);
