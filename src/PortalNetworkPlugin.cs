@@ -310,7 +310,7 @@ namespace VellaTra
                 if (Instance == null || !Instance.ServerSupportsNetwork) return true;
                 TeleportWorld? portal = __instance.GetComponentInParent<TeleportWorld>();
                 if (portal == null || !IsVanillaPortal(portal.GetComponent<ZNetView>()?.GetZDO())) return true;
-                Instance?.Enter(player, portal);
+                Instance.Enter(player, portal);
                 return false;
             }
         }
@@ -1603,7 +1603,7 @@ namespace VellaTra
                 }
                 if (session.SnapshotReady && session.DepartureConfirmed && originReleased && age > 3f)
                 {
-                    Logger.LogWarning($"Animation not ready after 3 s; opening map. HUD=" +
+                    Logger.LogWarning("Animation not ready after 3 s; opening map. HUD=" +
                                       (Hud.instance == null ? "missing" : Hud.instance.m_loadingScreen.alpha
                                           .ToString("F2")));
                     OpenDestinationMap(session);
@@ -2477,7 +2477,7 @@ namespace VellaTra
             int index = _order.IndexOf(target);
             if (index < 0) return;
             _order.Insert(after ? index + 1 : index, dragged);
-            WriteWorldLines(OrderFile, _order.ToList());
+            WriteWorldLines(OrderFile, _order);
         }
 
         /// <summary>
